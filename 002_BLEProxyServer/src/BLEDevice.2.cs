@@ -2,12 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
-using BLEProxyServer.ViewModel;
 using log4net;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
-using Windows.Security.Cryptography;
 using Windows.Storage.Streams;
 
 namespace BLEProxyServer {

@@ -1,4 +1,3 @@
-using BLEProxyServer.Types;
 using System;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
@@ -6,7 +5,6 @@ using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Storage.Streams;
 using System.Runtime.InteropServices;
-using Windows.Security.Cryptography;
 namespace BLEProxyServer
 {
     /// <summary>

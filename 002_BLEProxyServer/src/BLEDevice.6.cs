@@ -4,12 +4,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
-using Windows.Security.Cryptography;
 using Windows.Storage.Streams;
-using Windows.UI.Popups;
 using System.Collections.Concurrent;
 using ProxyWrapper;
-using SkillsReporter;
 using System.Runtime.CompilerServices;
 using System.Diagnostics.CodeAnalysis;
 

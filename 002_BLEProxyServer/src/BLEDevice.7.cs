@@ -5,11 +5,10 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Foundation;
-using Windows.Devices.Enumeration;
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Storage.Streams;
 using static BLEProxyServer.BLEServiceConstants;
-using static BLEProxyServer.BLEServicesMetaData;
+using ProxyWrapper;
 
 namespace BLEProxyServer
 {
@@ -187,58 +186,5 @@ namespace BLEProxyServer
         }
 
 
-
-        /// <summary>
-        /// to read the Compression depth cyclelimits
-        /// </summary>
-        /// <returns></returns>
-        public async Task<QCPRGuideLineCompression> ReadQCPRGuidelineCompressionCharacteristics()
-        {
-            QCPRGuideLineCompression guideLineComp = null;
-            try
-            {
-                byte[] bytes = null;
-                GattReadResult guidelineCompResult = null;
-                if (m_GattQCPRGuidelineCharResult?.Characteristics.Count() > 0)
-                {
-
-                    guideLineComp = new QCPRGuideLineCompression();
-                    foreach (GattCharacteristic qcprGuidelineChar in m_GattQCPRGuidelineCharResult.Characteristics)
-                    {
-                        if (qcprGuidelineChar.Uuid.ToString().Equals(BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompression.ToString()))
-                        {
-                            guidelineCompResult = await qcprGuidelineChar.ReadValueAsync(BluetoothCacheMode.Uncached);
-                            if (guidelineCompResult != null)
-                            {
-                                bytes = Utility.GetBytesfromBuffer(guidelineCompResult.Value);
-                                // The record needs at least 10 bytes: number at 0, minimum depth
-                                // at 1, then 16-bit maximum depth, minimum rate and maximum rate
-                                // at offsets 2, 4 and 6, and the optimal percentage at 8.
-                                if (bytes != null && bytes.Length >= 10)
-                                {
-                                    guideLineComp.m_Compression_Number = bytes.ElementAtOrDefault(0);
-                                    guideLineComp.m_DepthCycleMinLimit = bytes.ElementAtOrDefault(1);
-                                    guideLineComp.m_DepthCycleMaxLimit = BitConverter.ToUInt16(bytes, 2);
-                                    guideLineComp.m_RateCycleMinLimit = BitConverter.ToUInt16(bytes, 4);
-                                    guideLineComp.m_RateCycleMaxLimit = BitConverter.ToUInt16(bytes, 6);
-                                    // The raw 16-bit value is divided by 100 and then cast to a
-                                    // byte, for example 7550 gives 75. The unchecked cast wraps
-                                    // for raw values of 25600 and above.
-                                    guideLineComp.m_OptimalCompressionPercentMinLimit = (Byte)(BitConverter.ToUInt16(bytes, 8) / 100);
-                                }
-                            }
-                            // Only the first compression characteristic found is read.
-                            break;
-                        }
-                    }
-                }
-            }
-
-            catch (Exception ex)
-            {
-                log.Error(string.Format("Exception Occured in ReadQCPRGuidelineCompressionCharacteristics, Exception Details {0} ", ex.Message.ToString()));
-            }
-            return guideLineComp;
-        }
     }
 }

@@ -1,5 +1,4 @@
 using Windows.Devices.Bluetooth.Advertisement;
-using Windows.Devices.Enumeration;
 using Windows.Foundation;
 using Windows.Storage.Streams;
 using Windows.Devices.Bluetooth;
@@ -10,7 +9,7 @@ using System.Linq;
 using System;
 
 using System.Runtime.InteropServices.WindowsRuntime;
-using SkillreporterBLE;
+using ProxyWrapper;
 
 namespace BLEProxyServer
 {
@@ -182,97 +181,6 @@ namespace BLEProxyServer
             }
             return qpcr_guideline_compression;
         }
-        
-        /// <summary>
-        /// Reads the ventilation inactivity, ventilation count and rescuer count characteristics
-        /// from the same guideline service. Returns null when no characteristics were discovered.
-        /// Otherwise returns an object holding whatever could be read, with defaults for anything
-        /// missing or too short.
-        /// </summary>
-        private async Task<QCPRGuideLineVentilation> ReadQCPRGuidelineVentilationCharacteristics()
-        {
-            QCPRGuideLineVentilation qpcr_guideline_ventilation = null;
-            try
-            {
-                GattReadResult result = null;
 
-                byte[] readBuffer = null;
-
-                if (m_GattQCPRGuidelineCharResult != null && m_GattQCPRGuidelineCharResult.Characteristics.Count() > 0)
-                {
-                    qpcr_guideline_ventilation = new QCPRGuideLineVentilation();
-                    foreach (GattCharacteristic characteristic in m_GattQCPRGuidelineCharResult.Characteristics)
-                    {                         
-                        if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesVentInactive.ToString()))
-                        {
-                            m_GuideLineVentInactiveCharacteristic = characteristic;
-                            result = await characteristic.ReadValueAsync(BluetoothCacheMode.Uncached);
-                            if (result != null)
-                            {
-                                readBuffer = Utility.GetBytesfromBuffer(result.Value);
-                                // Uses the same seven-byte layout as the compression inactivity
-                                // characteristic, with the ventilation fields in the same order.
-                                if (readBuffer != null && readBuffer.Length >= 7)
-                                {
-                                    qpcr_guideline_ventilation.m_QcprGuidelineVent_Min_AcceptedFlowTimePercentage_Single_Rescuer = readBuffer.ElementAtOrDefault(0);
-                                    qpcr_guideline_ventilation.m_QcprGuidelineVent_Min_AcceptedFlowTimePercentage_Two_Rescuer = readBuffer.ElementAtOrDefault(1);
-                                    qpcr_guideline_ventilation.m_QcprGuidelineVent_Min_AcceptedFlowTimePercentage_Compression_Only = readBuffer.ElementAtOrDefault(2);
-                                    qpcr_guideline_ventilation.m_QcprGuidelineVent_FB_Level_0_Timeout_Warning = readBuffer.ElementAtOrDefault(3);
-                                    qpcr_guideline_ventilation.m_QcprGuidelineVent_FB_Level_1_Timeout_Minor_Alert = readBuffer.ElementAtOrDefault(4);
-                                    qpcr_guideline_ventilation.m_QcprGuidelineVent_FB_Level_2_Timeout_Moderate_Alert = readBuffer.ElementAtOrDefault(5);
-                                    qpcr_guideline_ventilation.m_QcprGuidelineVent_FB_Level_3_Timeout_High_Alert = readBuffer.ElementAtOrDefault(6);
-                                }
-                            }
-                        }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesVentCount.ToString()))
-                        {
-                            m_GuideLineVentCountCharacteristic = characteristic;
-                            result = await characteristic.ReadValueAsync(BluetoothCacheMode.Uncached);
-                            if (result != null)
-                            {
-                                readBuffer = Utility.GetBytesfromBuffer(result.Value);
-                                if (readBuffer != null && readBuffer.Length >= 4)
-                                {
-                                    qpcr_guideline_ventilation.m_QcprGuideLineVentilationNumber_Per_Cycle_Single_Rescuer = readBuffer.ElementAtOrDefault(0);
-                                    qpcr_guideline_ventilation.m_QcprGuideLineVentilationNumber_Per_Cycle_Two_Rescuer = readBuffer.ElementAtOrDefault(1);
-                                    // As with the compression count, offsets 2 and 3 hold a 16-bit
-                                    // value. A payload of 3 bytes fails the length check, so none
-                                    // of the three fields are set.
-                                    qpcr_guideline_ventilation.m_QcprGuideLineVentilationNumber_Per_Cycle_Compressions_Only = BitConverter.ToUInt16(readBuffer, 2);
-                                }
-
-                            }
-                            
-                        }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesRescuerCount.ToString()))
-                        {
-                            m_GuideLineRescuerCountCharacteristic = characteristic;
-                            // This is the only read here that does not pass
-                            // BluetoothCacheMode.Uncached. Without that argument the value may
-                            // come from the system cache instead of the manikin.
-                            result = await characteristic.ReadValueAsync();
-                            if (result != null)
-                            {
-                                readBuffer = Utility.GetBytesfromBuffer(result.Value);
-                                // There is one byte each for the rescuer count in single-rescuer,
-                                // two-rescuer and compressions-only modes.
-                                if (readBuffer != null && readBuffer.Length >= 3)
-                                {
-                                    qpcr_guideline_ventilation.m_QcprGuideLineNumber_of_Rescuers_Single_Rescuer = readBuffer.ElementAtOrDefault(0);
-                                    qpcr_guideline_ventilation.m_QcprGuideLineNumber_of_Rescuers_Two_Rescuer = readBuffer.ElementAtOrDefault(1);
-                                    qpcr_guideline_ventilation.m_QcprGuideLineNumber_of_Rescuers_Compressions_Only = readBuffer.ElementAtOrDefault(2);
-                                }
-                            }
-                            
-                        }
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                log.Error(string.Format("Exception Occured in ReadQCPRGuidelineVentilationCharacteristics, Exception Details {0} ", ex.Message.ToString()));
-            }
-            return qpcr_guideline_ventilation;
-        }
     }
 }

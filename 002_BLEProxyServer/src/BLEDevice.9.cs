@@ -7,6 +7,7 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Storage.Streams;
+using ProxyWrapper;
 
 
 namespace BLEProxyServer

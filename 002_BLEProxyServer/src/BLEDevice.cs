@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 
 using Windows.Foundation;
 using Windows.Devices;
-using Windows.Devices.Radios;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
@@ -273,6 +272,63 @@ namespace BLEProxyServer
         }
 
         /// <summary>
+        /// Releases what the session took: detaches the handlers that were attached, closes the
+        /// link to the reporting application so that its port can be listened on again, and lets
+        /// go of the device and its services.
+        /// </summary>
+        public void ReleaseResouces()
+        {
+            try
+            {
+            if (m_IsCompCompleteEventRegistered)
+            {
+                m_CompCompleteEventCharacteristic.ValueChanged -= CompressionCompleteEvent;
+            }
+            if (m_IsCompWaveRegistered)
+            {
+                m_CompCompleteWaveCharacteristic.ValueChanged -= CompressionWaveEvent;
+            }
+            if (m_IsVentWaveRegistered)
+            {
+                m_VentCompleteWaveCharacteristic.ValueChanged -= VentilationWaveEvent;
+            }
+            if (m_IsBatteryEventRegistered)
+            {
+                // Every characteristic of the battery service got the handler.
+                foreach (GattCharacteristic characteristic in m_GattBatteryCharResult.Characteristics)
+                {
+                    characteristic.ValueChanged -= Battery_Characteristic_ValueChanged_Event;
+                }
+            }
+            if (m_IsGuidelineStatusEventRegistered)
+            {
+                m_GuidelineStatusCharacteristic.ValueChanged -= Guideline_Status_Characteristics_ValueChanged;
+            }
+            if (m_IsConnectionStatusChangedRegistered)
+            {
+                m_bleDevice.ConnectionStatusChanged -= Ble_ConnectionStatusChanged_Event;
+            }
+
+            CloseSocket();
+
+            foreach (GattDeviceService service in m_BleServices)
+            {
+                service.Dispose();
+            }
+            m_BleServices.Clear();
+            if (m_bleDevice != null)
+            {
+                m_bleDevice.Dispose();
+                m_bleDevice = null;
+            }
+            }
+            catch (Exception e)
+            {
+                log.Error(string.Format("Exception Occured in ReleaseResouces, Exception Details {0} ", e.Message.ToString()));
+            }
+        }
+
+        /// <summary>
         /// Opens the TCP channel, connects over BLE, then polls the reporting application for
         /// commands until SkillReporterRunning turns false or the socket drops. Returns false when
         /// the BLE connection fails or the socket disconnects.
@@ -480,13 +536,13 @@ namespace BLEProxyServer
                                         }
                                     } while (await ReadSessionValue() != Utility.SESSION_CONFIG);
 
-                                    WriteQCPRProtocolValue(m_protocolType);
+                                    WriteQCPRProtocolValues(m_protocolType);
                                     // The pending flag is cleared only after a successful write. A
                                     // failed write is retried at the next start with the same
                                     // settings.
                                     if (m_ChangedGuidelinesRead == true)
                                     {
-                                        bool wGuidelines = await WriteChangedGuidelines();
+                                        bool wGuidelines = await PeriodicWrite();
                                         if (wGuidelines == true)
                                         {
                                             m_ChangedGuidelinesRead = false;
@@ -516,10 +572,10 @@ namespace BLEProxyServer
                                     break;
                                 }
 
-                                WriteQCPRProtocolValue(m_protocolType);
+                                WriteQCPRProtocolValues(m_protocolType);
                                 if (m_ChangedGuidelinesRead == true)
                                 {
-                                    bool wGuidelines = await WriteChangedGuidelines();
+                                    bool wGuidelines = await PeriodicWrite();
                                     if (wGuidelines == true)
                                     {
                                         m_ChangedGuidelinesRead = false;
@@ -535,10 +591,10 @@ namespace BLEProxyServer
                             }
                             else if (sessionValueCmdStart == Utility.SESSION_CONFIG)
                             {
-                                WriteQCPRProtocolValue(m_protocolType);
+                                WriteQCPRProtocolValues(m_protocolType);
                                 if (m_ChangedGuidelinesRead == true)
                                 {
-                                    bool wGuidelines = await WriteChangedGuidelines();
+                                    bool wGuidelines = await PeriodicWrite();
                                     if (wGuidelines == true)
                                     {
                                         m_ChangedGuidelinesRead = false;
@@ -619,7 +675,7 @@ namespace BLEProxyServer
                             // Maps the reporting application's protocol index 0-5 onto the manikin
                             // constants and echoes the index back. Any other index changes nothing
                             // and sends no reply. The choice reaches the manikin only at the next
-                            // CMD_START, through WriteQCPRProtocolValue.
+                            // CMD_START, through WriteQCPRProtocolValues.
                             switch (protocolType)
                             {
                                 case 0:

@@ -6,6 +6,8 @@ namespace BLEProxyServer
 
     using log4net;
 
+    using ProxyWrapper;
+
     /// <summary>
     /// Compares two whole structures of the same type, where GuidelineServiceData compares one
     /// group at a time against stored copies.

@@ -6,6 +6,8 @@ namespace BLEProxyServer
 
     using log4net;
 
+    using ProxyWrapper;
+
     /// <summary>
     /// Holds the last known guideline values split into groups, one nested class per group, and
     /// compares each group against the current compression or ventilation structure. Every compare

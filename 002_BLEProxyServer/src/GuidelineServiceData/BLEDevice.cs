@@ -7,6 +7,7 @@ using log4net;
 using ProxyWrapper;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 
+#if GATT_CONNECTION
 namespace BLEProxyServer.GuidelineServiceData
 {
     #region Enumerations and Structures
@@ -82,6 +83,7 @@ namespace BLEProxyServer.GuidelineServiceData
 
     #endregion
 }
+#endif
 
 namespace BLEProxyServer
 {
@@ -234,6 +236,7 @@ namespace BLEProxyServer
 
         #region Write_Changed_Guidelines
 
+#if GATT_CONNECTION
         /// <summary>
         /// Reads the current compression and ventilation guidelines through GattConnection and
         /// writes back only the groups whose values differ from the last snapshot, one GATT write
@@ -368,6 +371,7 @@ namespace BLEProxyServer
             }
             return true;
         }
+#endif
 
         #endregion
         #region Request_Response_To_Client
@@ -416,6 +420,7 @@ namespace BLEProxyServer
         }
         #endregion
         #region Session_Start_Stop_Management
+#if GATT_CONNECTION
         /// <summary>
         /// Runs the connection sequence: discover and validate every service, authenticate, tell
         /// the client the manikin is connected and send its details, then read the session
@@ -530,7 +535,9 @@ namespace BLEProxyServer
             }
             return p_SessionStatus;
         }
+#endif
 
+#if GATT_CONNECTION
         /// <summary>
         /// Writes the session value and reads the characteristic back. Success requires the write
         /// to succeed and the read-back to equal 1, after which any changed guidelines are written.
@@ -584,9 +591,11 @@ namespace BLEProxyServer
             }
             return true;
         }
+#endif
         #endregion
         #region Service_Characteristics_Validation
 
+#if GATT_CONNECTION
         /// <summary>
         /// Reads every characteristic the session needs and validates the layout of each
         /// enumeration. Any null read, any enumeration field whose leading digit is out of place,
@@ -787,8 +796,10 @@ namespace BLEProxyServer
 
             return true;
         }
+#endif
         #endregion
         #region Write_Protocol_Commands
+#if GATT_CONNECTION
         /// <summary>
         /// Fire-and-forget write of one protocol byte. The GATT status is not checked, and
         /// exceptions are only logged.
@@ -805,9 +816,11 @@ namespace BLEProxyServer
                 return;
             }
         }
+#endif
         #endregion
         #region Write_Authentication_Values
 
+#if GATT_CONNECTION
         /// <summary>
         /// Writes the fixed authentication byte. Returns false on a non-success status or an
         /// exception.
@@ -836,6 +849,7 @@ namespace BLEProxyServer
             }
             return true;
         }
+#endif
         #endregion
 
         #region Register_ConnectionStatusChanged_Event
@@ -888,6 +902,7 @@ namespace BLEProxyServer
         #endregion
         #region Register_Battery_And_HandPos_CallBack_Events
 
+#if GATT_CONNECTION
         /// <summary>
         /// Battery notifications are enabled first, and the handler is attached only when that
         /// write succeeds. Exceptions are logged, and the caller is never told about a failure
@@ -910,6 +925,7 @@ namespace BLEProxyServer
                 return;
             }
         }
+#endif
 
         /// <summary>
         /// Only the first byte of the notification is used as the battery level. An empty payload
@@ -935,6 +951,7 @@ namespace BLEProxyServer
         #endregion
 
         #region Guidelines_and_Scores_Verification
+#if GATT_CONNECTION
         /// <summary>
         /// Returns null on an exception, so callers must treat null as a failed read.
         /// </summary>
@@ -950,6 +967,7 @@ namespace BLEProxyServer
                 return null;
             }
         }
+#endif
         #endregion
         #region Handle_Service_Callbacks
 
@@ -1126,6 +1144,7 @@ namespace BLEProxyServer
         }
         #endregion
 
+#if GATT_CONNECTION
         /// <summary>
         /// Reads the guideline enumeration and writes it back four times, tagged as version,
         /// enumeration, description and name, in that order. A failed write is logged but does not
@@ -1172,6 +1191,7 @@ namespace BLEProxyServer
                 log.Error(string.Format("Exception Occured in WriteGuidelineEnumeration, Exception Details {0} ", ex.Message.ToString()));
             }
         }
+#endif
 
         /// <summary>
         /// Status notification handler. The flags come from the second byte, so payloads shorter
@@ -1205,6 +1225,7 @@ namespace BLEProxyServer
 
         #region Read_Services_Characteristics_Value
 
+#if GATT_CONNECTION
         /// <summary>
         /// Reads every description characteristic, each size before its data. Each getter is called
         /// only after its own read returned Success, and the first failure returns null instead of
@@ -1346,7 +1367,9 @@ namespace BLEProxyServer
 
             return guidelineDescriptionObj;
         }
+#endif
 
+#if GATT_CONNECTION
         /// <summary>
         /// Reads the six compression groups in order: depth, release, rate, inactivity, count and
         /// hand position. The first failed read returns null, so callers see either a complete
@@ -1453,7 +1476,9 @@ namespace BLEProxyServer
 
             return guidelineCompObj;
         }
+#endif
 
+#if GATT_CONNECTION
         /// <summary>
         /// Reads the four ventilation groups in order: volume, rate, count and inactivity. The
         /// first failed read returns null.
@@ -1526,7 +1551,9 @@ namespace BLEProxyServer
 
             return guidelineVentObj;
         }
+#endif
 
+#if GATT_CONNECTION
         /// <summary>
         /// Reads the standard information characteristics in a fixed order. The first failed read
         /// returns null, so a partly filled object is never returned.
@@ -1637,6 +1664,7 @@ namespace BLEProxyServer
 
             return standardInfoObj;
         }
+#endif
         #endregion
 
         /// <summary>

@@ -1,0 +1,17 @@
+using System;
+
+namespace ProxyWrapper
+{
+    /// <summary>
+    /// Unmanaged state of one link to the reporting application. The socket objects cannot live
+    /// in an unmanaged struct, so ProxyWrapper holds them beside it.
+    /// </summary>
+    public struct VirtualBoardCommController
+    {
+        public UInt16 m_PortNumber;
+        /// <summary>
+        /// Set once CloseConnection has run; a closed controller is not opened again.
+        /// </summary>
+        public int m_IsClosed;
+    }
+}
