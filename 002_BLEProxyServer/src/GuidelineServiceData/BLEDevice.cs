@@ -131,9 +131,9 @@ namespace BLEProxyServer
         #region Save_Previous_Guideline_Data
 
         /// <summary>
-        /// Copies one guideline group from guidelineCompObj into its matching snapshot struct,
-        /// which WriteChangedGuidelines uses to detect changes. A null object or a type with no
-        /// case leaves every snapshot untouched, so COMP_ENUM never alters the snapshot.
+        /// Copies one guideline group from guidelineCompObj into its matching snapshot, which
+        /// PeriodicWrite compares against to detect changes. A null object or a type with no
+        /// case leaves every snapshot untouched.
         /// </summary>
         private void SavePreviousGuidelineCompressionData(QCPRGuideLineCompression guidelineCompObj, Utility.GuidelineCompDataType compType)
         {
@@ -192,7 +192,7 @@ namespace BLEProxyServer
 
         /// <summary>
         /// Ventilation counterpart of SavePreviousGuidelineCompressionData. A null object or an
-        /// unlisted type, such as VENT_ENUM, changes nothing.
+        /// unlisted type changes nothing.
         /// </summary>
         private void SavePreviousGuidelineVentilationData(QCPRGuideLineVentilation guidelineVentObj, Utility.GuidelineVentDataType ventType)
         {
@@ -377,8 +377,7 @@ namespace BLEProxyServer
         #region Request_Response_To_Client
         /// <summary>
         /// Reads the standard information and forwards it to the client with the manikin type.
-        /// Because any failed read makes ReadStandardInformationData return null, the client gets
-        /// either a full set of firmware details or nothing at all.
+        /// Fields that could not be read go out as zero.
         /// </summary>
         private async void GetFirmwareDetails()
         {
@@ -855,7 +854,7 @@ namespace BLEProxyServer
         #region Register_ConnectionStatusChanged_Event
         /// <summary>
         /// Keeps the shared connected-manikin dictionary in step with the BLE link. It is attached
-        /// only after a successful session start in ReadSessionValue.
+        /// in ConnectToBleDevice, before the services are fetched.
         /// </summary>
         private void Ble_ConnectionStatusChanged_Event(Windows.Devices.Bluetooth.BluetoothLEDevice sender, Object args)
         {
