@@ -15,11 +15,12 @@ namespace ProxyWrapper
     /// </summary>
     public partial class ProxyWrapper
     {
+        // bufferOffset once the link is closed (BLEProxyServer's Utility.SOCKET_DISCONNECT_VALUE).
+        private const int LINK_CLOSED = -1;
+
         // Request ids, the values of BLEProxyServer's Utility.CommandID. Replies go back under
         // the id of their request.
         private const int CMD_NOT_DEFINED = -10;
-        // bufferOffset once the link is closed (BLEProxyServer's Utility.SOCKET_DISCONNECT_VALUE).
-        private const int LINK_CLOSED = -1;
         private const byte CMD_REQ_VERSIONINFO = 9;
         private const byte CMD_GUIDELINES = 22;
         private const byte CMD_CLIENT_ALIVE_PING = 42;
