@@ -57,27 +57,30 @@ namespace BLEProxyServer.Tests
         [Fact]
         public void LinkStatusUpdatesTheConnectedManikinList()
         {
-            List<KeyValuePair<string, bool>> seen = new List<KeyValuePair<string, bool>>();
-            EventHandler handler = (sender, e) =>
-            {
-                lock (BLEDevice.m_ConnectedDictLock)
-                {
-                    seen.AddRange(BLEDevice.ConnectedManikinStaticDict);
-                }
-            };
+            // The window keeps the published dictionary and reads it later, on its dispatcher.
+            Dictionary<string, bool> kept = null;
+            EventHandler handler = (sender, e) => kept = BLEDevice.ConnectedManikinStaticDict;
             BLEDevice.EConnectedManikinName += handler;
             try
             {
-                using (ManikinSession session = new ManikinSession())
+                using (ManikinSession dropped = new ManikinSession())
+                using (ManikinSession other = new ManikinSession())
                 {
-                    string name = session.Device.ConnectedManikinName;
-                    session.ReceiveGuidelines();
-                    Assert.Contains(new KeyValuePair<string, bool>(name, true), seen);
+                    dropped.ReceiveGuidelines();
+                    other.ReceiveGuidelines();
+                    lock (BLEDevice.m_ConnectedDictLock)
+                    {
+                        Assert.True(kept[dropped.Device.ConnectedManikinName]);
+                        Assert.True(kept[other.Device.ConnectedManikinName]);
+                    }
 
-                    session.Manikin.Device.Disconnect();
+                    dropped.Manikin.Device.Disconnect();
 
-                    Assert.Equal(new KeyValuePair<string, bool>(name, false), seen.Last());
-                    Assert.False(BLEDevice.ConnectedManikinStaticDict.ContainsKey(name));
+                    lock (BLEDevice.m_ConnectedDictLock)
+                    {
+                        Assert.False(kept[dropped.Device.ConnectedManikinName]);
+                        Assert.True(kept[other.Device.ConnectedManikinName]);
+                    }
                 }
             }
             finally

@@ -864,15 +864,15 @@ namespace BLEProxyServer
                 if (sender.ConnectionStatus == Windows.Devices.Bluetooth.BluetoothConnectionStatus.Connected)
                 {
                     // A repeated Connected notification adds nothing, so a manikin appears at most
-                    // once in the copy dictionary.
-                    if(!m_CopyOfConnectedManikinDict.ContainsKey(m_ConnectedManikinName))
+                    // once in the copy dictionary. Each manikin's status events come on its own
+                    // thread, so the check, the add and the publication are all done under
+                    // m_ConnectedDictLock, and readers holding the same lock never see a
+                    // half-done change.
+                    lock (m_ConnectedDictLock)
                     {
-                        m_CopyOfConnectedManikinDict.Add(m_ConnectedManikinName, true);
-                        lock (m_ConnectedDictLock)
+                        if(!m_CopyOfConnectedManikinDict.ContainsKey(m_ConnectedManikinName))
                         {
-                            // ConnectedManikinStaticDict is assigned under m_ConnectedDictLock so
-                            // that readers holding the same lock never see the assignment
-                            // half-done.
+                            m_CopyOfConnectedManikinDict.Add(m_ConnectedManikinName, true);
                             ConnectedManikinStaticDict = m_CopyOfConnectedManikinDict;
                         }
                     }
@@ -882,13 +882,14 @@ namespace BLEProxyServer
                     // Any status other than Connected counts as a disconnect and raises the static
                     // m_TCPDisconnectDetected flag, which nothing in this class resets.
                     m_TCPDisconnectDetected  = true;
-                    // The entry is marked false and published before it is removed, so the false
-                    // value is assigned to ConnectedManikinStaticDict before the name leaves the
-                    // copy dictionary.
-                    m_CopyOfConnectedManikinDict[m_ConnectedManikinName] = false;
+                    // The entry is marked false and a copy is published before the name is
+                    // removed: the window reads the published dictionary later, on its
+                    // dispatcher, and must still find the false entry to drop the name from its
+                    // list. All of it is done under m_ConnectedDictLock.
                     lock (m_ConnectedDictLock)
                     {
-                        ConnectedManikinStaticDict = m_CopyOfConnectedManikinDict;
+                        m_CopyOfConnectedManikinDict[m_ConnectedManikinName] = false;
+                        ConnectedManikinStaticDict = new Dictionary<string, bool>(m_CopyOfConnectedManikinDict);
                         m_CopyOfConnectedManikinDict.Remove(m_ConnectedManikinName);
                     }
                 }
