@@ -280,47 +280,47 @@ namespace BLEProxyServer
         {
             try
             {
-            if (m_IsCompCompleteEventRegistered)
-            {
-                m_CompCompleteEventCharacteristic.ValueChanged -= CompressionCompleteEvent;
-            }
-            if (m_IsCompWaveRegistered)
-            {
-                m_CompCompleteWaveCharacteristic.ValueChanged -= CompressionWaveEvent;
-            }
-            if (m_IsVentWaveRegistered)
-            {
-                m_VentCompleteWaveCharacteristic.ValueChanged -= VentilationWaveEvent;
-            }
-            if (m_IsBatteryEventRegistered)
-            {
-                // Every characteristic of the battery service got the handler.
-                foreach (GattCharacteristic characteristic in m_GattBatteryCharResult.Characteristics)
+                if (m_IsCompCompleteEventRegistered)
                 {
-                    characteristic.ValueChanged -= Battery_Characteristic_ValueChanged_Event;
+                    m_CompCompleteEventCharacteristic.ValueChanged -= CompressionCompleteEvent;
                 }
-            }
-            if (m_IsGuidelineStatusEventRegistered)
-            {
-                m_GuidelineStatusCharacteristic.ValueChanged -= Guideline_Status_Characteristics_ValueChanged;
-            }
-            if (m_IsConnectionStatusChangedRegistered)
-            {
-                m_bleDevice.ConnectionStatusChanged -= Ble_ConnectionStatusChanged_Event;
-            }
+                if (m_IsCompWaveRegistered)
+                {
+                    m_CompCompleteWaveCharacteristic.ValueChanged -= CompressionWaveEvent;
+                }
+                if (m_IsVentWaveRegistered)
+                {
+                    m_VentCompleteWaveCharacteristic.ValueChanged -= VentilationWaveEvent;
+                }
+                if (m_IsBatteryEventRegistered)
+                {
+                    // Every characteristic of the battery service got the handler.
+                    foreach (GattCharacteristic characteristic in m_GattBatteryCharResult.Characteristics)
+                    {
+                        characteristic.ValueChanged -= Battery_Characteristic_ValueChanged_Event;
+                    }
+                }
+                if (m_IsGuidelineStatusEventRegistered)
+                {
+                    m_GuidelineStatusCharacteristic.ValueChanged -= Guideline_Status_Characteristics_ValueChanged;
+                }
+                if (m_IsConnectionStatusChangedRegistered)
+                {
+                    m_bleDevice.ConnectionStatusChanged -= Ble_ConnectionStatusChanged_Event;
+                }
 
-            CloseSocket();
+                CloseSocket();
 
-            foreach (GattDeviceService service in m_BleServices)
-            {
-                service.Dispose();
-            }
-            m_BleServices.Clear();
-            if (m_bleDevice != null)
-            {
-                m_bleDevice.Dispose();
-                m_bleDevice = null;
-            }
+                foreach (GattDeviceService service in m_BleServices)
+                {
+                    service.Dispose();
+                }
+                m_BleServices.Clear();
+                if (m_bleDevice != null)
+                {
+                    m_bleDevice.Dispose();
+                    m_bleDevice = null;
+                }
             }
             catch (Exception e)
             {
