@@ -76,7 +76,7 @@ namespace ProxyWrapper
 
         private unsafe bool IsConnected(VirtualBoardCommController* controller)
         {
-            return controller->m_IsClosed == 0;
+            return controller->m_IsConnected != 0;
         }
 
         /// <summary>
@@ -91,6 +91,7 @@ namespace ProxyWrapper
             m_Client = m_Listener.AcceptTcpClient();
             m_Stream = m_Client.GetStream();
             m_Reader = new BinaryReader(m_Stream);
+            controller->m_IsConnected = 1;
             return true;
         }
 
@@ -99,7 +100,7 @@ namespace ProxyWrapper
         /// </summary>
         private unsafe void CloseConnection(VirtualBoardCommController* controller)
         {
-            controller->m_IsClosed = 1;
+            controller->m_IsConnected = 0;
             if (m_Client != null)
             {
                 m_Client.Close();

@@ -38,9 +38,9 @@ namespace ProxyWrapper
                 }
                 if (m_pVirtualBoardCommController != null)
                 {
-                    // OpenConnection is reached only when IsConnected reports true for the
-                    // controller. Otherwise the result stays 0.
-                    if (IsConnected(m_pVirtualBoardCommController))
+                    // OpenConnection is reached only while the controller has no link yet. A
+                    // controller that is already connected keeps its link and the result stays 0.
+                    if (!IsConnected(m_pVirtualBoardCommController))
                     {
                         bSuccess = (Int16)(OpenConnection(m_pVirtualBoardCommController, (Int16)portNumber) == true ? 1 : 0);
                     }

@@ -10,8 +10,8 @@ namespace ProxyWrapper
     {
         public UInt16 m_PortNumber;
         /// <summary>
-        /// Set once CloseConnection has run; a closed controller is not opened again.
+        /// Set while a link is open: from OpenConnection until CloseConnection.
         /// </summary>
-        public int m_IsClosed;
+        public int m_IsConnected;
     }
 }

@@ -45,10 +45,17 @@ namespace BLEProxyServer.Tests
             Task<short> connecting = Task.Run(() => proxy.CreateTCPConnection(port, (int)ManikinTypesSK.PCS));
 
             Assert.False(connecting.Wait(300));
-            using (ReportingApplication.Connect(port))
+            using (ReportingApplication client = ReportingApplication.Connect(port))
             {
                 Assert.True(connecting.Wait(5000));
                 Assert.Equal(1, connecting.Result);
+
+                // A connected controller keeps its link: a second call opens nothing and returns 0.
+                Task<short> again = Task.Run(() => proxy.CreateTCPConnection(ReportingApplication.NextPort(), (int)ManikinTypesSK.PCS));
+                Assert.True(again.Wait(5000));
+                Assert.Equal(0, again.Result);
+                client.Send(9);
+                Assert.Equal(9, LoopOutputs.Poll(proxy).cmdId);
             }
             proxy.CloseSocket();
         }
