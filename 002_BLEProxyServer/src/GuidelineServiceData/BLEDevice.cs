@@ -650,8 +650,8 @@ namespace BLEProxyServer
                     // Counts how many 4-bit shifts bring the field below 16, which gives the
                     // position of its leading non-zero hex digit. Example: 0x1234 shifts to 0x123,
                     // 0x12 and 0x1, so exponentValue is 3; a field of 0x0F needs no shift and
-                    // gives 0.
-                    for (exponentValue = 0; (safeValue == 0 || safeValue >= 16); ++exponentValue)
+                    // gives 0, and so does a zero field, which then fails the test below.
+                    for (exponentValue = 0; safeValue >= 16; ++exponentValue)
                     {
                         safeValue >>= 4;
                     }
@@ -681,7 +681,7 @@ namespace BLEProxyServer
                     long safeValue = fieldValue;
                     // Same leading-digit test as for the guideline enumeration, applied to each
                     // compression enumeration field.
-                    for (exponentValue = 0; (safeValue == 0 || safeValue >= 16); ++exponentValue)
+                    for (exponentValue = 0; safeValue >= 16; ++exponentValue)
                     {
                         safeValue >>= 4;
                     }
@@ -715,7 +715,7 @@ namespace BLEProxyServer
                     fieldValue = Utility.GetGuidelineField(guidelineVentilationEnumeration, nIndex);
                     long safeValue = fieldValue;
                     // Same leading-digit test, applied to each ventilation enumeration field.
-                    for (exponentValue = 0; (safeValue == 0 || safeValue >= 16); ++exponentValue)
+                    for (exponentValue = 0; safeValue >= 16; ++exponentValue)
                     {
                         safeValue >>= 4;
                     }
@@ -749,7 +749,7 @@ namespace BLEProxyServer
                 {
                     fieldValue = Utility.GetGuidelineField(guidelineEnumerationForMissingData, nIndex);
                     long safeValue = fieldValue;
-                    for (exponentValue = 0; (safeValue == 0 || safeValue >= 16); ++exponentValue)
+                    for (exponentValue = 0; safeValue >= 16; ++exponentValue)
                     {
                         safeValue >>= 4;
                     }
