@@ -73,10 +73,12 @@ namespace BLEProxyServer
                             // Notifications are enabled before the handler is attached, and the
                             // handler is attached only if that write succeeds. On failure, status
                             // changes are never reported and m_IsGuidelineStatusEventRegistered
-                            // stays false.
+                            // stays false. The handler is detached first, so a repeated call
+                            // leaves it attached once and ReleaseResouces's one detach removes it.
                             if (await m_GuidelineStatusCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify) == GattCommunicationStatus.Success)
                             {
                                 m_IsGuidelineStatusEventRegistered = true;
+                                m_GuidelineStatusCharacteristic.ValueChanged -= Guideline_Status_Characteristics_ValueChanged;
                                 m_GuidelineStatusCharacteristic.ValueChanged += Guideline_Status_Characteristics_ValueChanged;
                             }
                             continue;

@@ -213,6 +213,8 @@ namespace BLEProxyServer.Tests
         {
             ManikinSession session = new ManikinSession();
             session.ReceiveGuidelines();
+            // A repeated enumeration request leaves one status handler for the release to detach.
+            session.Device.WriteGuidelineEnumeration().Wait();
             session.Client.Dispose();
 
             Assert.True(session.Result.Wait(5000));
