@@ -43,8 +43,6 @@ namespace BLEProxyServer
             {
                 log.Error(string.Format("Exception Occured in GetLocalIPAddress, Exception Details {0} ", exec.Message.ToString()));
             }
-            // A null result makes IPAddress.Parse throw in SendUdpPackets, and that exception is
-            // logged there.
             return null;
         }
         
@@ -58,7 +56,7 @@ namespace BLEProxyServer
 
                 buffer = new byte[Utility.BUFFER_SIZE];
 
-                m_ipEndPoint = new IPEndPoint(IPAddress.Parse(GetLocalIPAddress()), Utility.UDP_GROUP_PORT);
+                m_ipEndPoint = new IPEndPoint(Utility.UDP_BROADCAST_ADDRESS, Utility.UDP_GROUP_PORT);
 
                 port = BitConverter.GetBytes(portNumber);
                 if (BitConverter.IsLittleEndian)

@@ -60,6 +60,11 @@ namespace BLEProxyServer
         /// </summary>
         public static int NUM_OF_SELECTED_MANIKINS = 6;
         public static int UDP_GROUP_PORT = 55555;
+        /// <summary>
+        /// Where the UDP announcements go: the broadcast address, so that every machine on the
+        /// local network receives them.
+        /// </summary>
+        public static System.Net.IPAddress UDP_BROADCAST_ADDRESS = System.Net.IPAddress.Broadcast;
         
         public static String STANDARD_BLE_NAME = "RA QCPR BLE";
 
