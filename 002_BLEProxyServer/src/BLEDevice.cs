@@ -631,12 +631,17 @@ namespace BLEProxyServer
                                     bool sessionStatus = await WriteSessionValue(Utility.SESSION_VALUE_STOP);
                                     if (sessionStatus)
                                     {
-                                        // This wait has no time limit, unlike the one in
-                                        // CMD_START. It keeps reading until the manikin reports
-                                        // SESSION_CONFIG, and only then reads the scores.
+                                        // Reads until the manikin reports SESSION_CONFIG, then
+                                        // reads the scores. As in CMD_START, after more than
+                                        // 1000 ms it stops waiting and moves on.
                                         int retry = 0;
+                                        int tickCount = Environment.TickCount;
                                         do
                                         {
+                                            if (Environment.TickCount - tickCount > 1000)
+                                            {
+                                                break;
+                                            }
                                             retry = await ReadSessionValue();
                                         } while (retry != Utility.SESSION_CONFIG);
                                         m_QcprStats = await ReadQCPRScores();

@@ -164,6 +164,25 @@ namespace BLEProxyServer.Tests
         }
 
         [Fact]
+        public void SessionStopStillSendsTheStatisticsWhenTheManikinNeverReportsConfig()
+        {
+            using (ManikinSession session = new ManikinSession(m =>
+            {
+                m.SessionState = (byte)Utility.SESSION_START;
+                m[SessionControl].ValueWritten += (c, value) => c.Value = new[] { (byte)Utility.SESSION_START };
+            }))
+            {
+                session.ReceiveGuidelines();
+                session.Client.Send((byte)Utility.CommandID.CMD_SESSION_CONTROL, 0xFF, 1);
+
+                foreach (byte type in new byte[] { 0, 3, 5 })
+                {
+                    Assert.Equal(type, session.Client.Receive(39)[0]);
+                }
+            }
+        }
+
+        [Fact]
         public void ProtocolControlEchoesTheIndexAndTheNextStartWritesItsProtocol()
         {
             using (ManikinSession session = new ManikinSession())
