@@ -354,7 +354,8 @@ namespace BLEProxyServer {
             }
             // Activation runs only when this call wrote at least one characteristic successfully.
             // It reads the user-defined flag from the current changed description even when the
-            // description group itself was skipped.
+            // description group itself was skipped; with no changed description nothing is
+            // activated.
             if ((this.m_GuideLineActivationCharacteristic != null) && (pollingWriteSuccess == true))
             {
                 // Write the change in GuideLineActivation value
@@ -366,7 +367,7 @@ namespace BLEProxyServer {
                 {
                     {
                         var gudeLineNumber = this.m_AvailableGuideline;
-                        if (this.m_ChangedGuidelineDescription.m_IsQcprGuidelineDescription_UserDefined)
+                        if (this.m_ChangedGuidelineDescription != null && this.m_ChangedGuidelineDescription.m_IsQcprGuidelineDescription_UserDefined)
                         {
                             // Sends the same 1-based number written in the description. With
                             // m_AvailableGuideline = 2, the byte sent is 3.
