@@ -72,13 +72,13 @@ namespace BLEProxyServer
                             if (result != null)
                             {
                                 readBuffer = Utility.GetBytesfromBuffer(result.Value);
-                                if(readBuffer != null && readBuffer.Length >= 4)
+                                if(readBuffer != null && readBuffer.Length >= 3)
                                 {
                                     qpcr_guideline_compression.m_QcprGuidelineCompression_Depth_Lower_Limit = readBuffer.ElementAtOrDefault(0);
                                     qpcr_guideline_compression.m_QcprGuidelineCompression_Depth_Upper_Limit = readBuffer.ElementAtOrDefault(1);
-                                    // The guard asks for 4 bytes but only offsets 0 to 2 are read.
-                                    // Any non-zero byte at offset 2 turns on the score penalty,
-                                    // not only 1.
+                                    // Only offsets 0 to 2 are read, so 3 bytes are enough. Any
+                                    // non-zero byte at offset 2 turns on the score penalty, not
+                                    // only 1.
                                     qpcr_guideline_compression.m_QcprGuidelineCompression_Score_Penalty = Convert.ToBoolean(readBuffer.ElementAtOrDefault(2));
                                 }                                
                             }
