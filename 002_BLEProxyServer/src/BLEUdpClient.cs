@@ -69,9 +69,9 @@ namespace BLEProxyServer
                 buffer[8] = port[0];
                 buffer[9] = port[1];
 
-                // The length check is on STANDARD_BLE_NAME and not on manikinName, so a long
-                // manikinName can run past the buffer and throw, which the catch below logs.
-                if (Utility.STANDARD_BLE_NAME.Length <= Utility.BLE_NAME_MAX_LENGTH)
+                // A name longer than BLE_NAME_MAX_LENGTH is left out, so it cannot run past the
+                // buffer; the packet still goes out.
+                if (manikinName.Length <= Utility.BLE_NAME_MAX_LENGTH)
                 {
                     for (int i = 0; i < manikinName.Length; i++)
                     {
