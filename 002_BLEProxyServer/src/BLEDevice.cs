@@ -331,7 +331,7 @@ namespace BLEProxyServer
         /// <summary>
         /// Opens the TCP channel, connects over BLE, then polls the reporting application for
         /// commands until SkillReporterRunning turns false or the socket drops. Returns false when
-        /// the BLE connection fails or the socket disconnects.
+        /// the socket cannot be created, the BLE connection fails or the socket disconnects.
         /// </summary>
         async Task<bool> CreateConnectionAndDataChannels(UInt16 devicePortNumber, int manikinType, UInt64 manikinAddress)
         {
@@ -446,6 +446,10 @@ namespace BLEProxyServer
                     tcpConnectionStatus = false;
                     log.Info(string.Format("{0} failed to connect on BLE", Utility.GetManikinName(m_ConnectedManikinName)));
                 }
+            }
+            else
+            {
+                tcpConnectionStatus = false;
             }
             }
             catch (Exception e)
