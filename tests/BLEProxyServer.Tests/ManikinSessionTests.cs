@@ -169,6 +169,7 @@ namespace BLEProxyServer.Tests
             using (ManikinSession session = new ManikinSession(m =>
             {
                 m.SessionState = (byte)Utility.SESSION_START;
+                // This manikin stays in its session whatever is written.
                 m[SessionControl].ValueWritten += (c, value) => c.Value = new[] { (byte)Utility.SESSION_START };
             }))
             {
