@@ -338,8 +338,8 @@ namespace BLEProxyServer
             bool tcpConnectionStatus = true;
             Int32 bufferOffset = 0;
             bool guideLineDataChanged = false;
-            // -10 is the "no command" marker. ProcessIncomingCommandMessages ignores it.
-            int cmdId = -10;
+            // The "no command" marker. ProcessIncomingCommandMessages ignores it.
+            int cmdId = (int)Utility.CommandID.CMD_NOT_DEFINED;
             int cprStatsType = -1;
             int sessionCommand = -1;
             int sessionStop = -1;
@@ -402,24 +402,21 @@ namespace BLEProxyServer
                         }
                         else if (cprStatsType != -1)
                         {
-                            // The numeric IDs here are cast to Utility.CommandID in
-                            // ProcessIncomingCommandMessages, so they must match that enum's
-                            // values.
-                            cmdId = 39;
+                            cmdId = (int)Utility.CommandID.CMD_REQ_CPR_STATS;
                         }
                         else if (commandStartReceived == true)
                         {
-                            cmdId = 21;
+                            cmdId = (int)Utility.CommandID.CMD_START;
                             commandStartReceived = false;
                         }
                         else if (commandIdleReceived == true)
                         {
-                            cmdId = 4;
+                            cmdId = (int)Utility.CommandID.CMD_ENTER_IDLE_STATE;
                             commandIdleReceived = false;
                         }
                         else if (commandProtocolReceived)
                         {
-                            cmdId = 120;
+                            cmdId = (int)Utility.CommandID.CMD_CPR_PROTOCOL_CTRL;
                             commandProtocolReceived = false;
                         }
 
@@ -492,7 +489,7 @@ namespace BLEProxyServer
             try
             {
             // Nothing to do when no command was mapped in this pass.
-            if (commandId != -10)
+            if (commandId != (int)Utility.CommandID.CMD_NOT_DEFINED)
             {
                 switch ((Utility.CommandID)commandId)
                 {
