@@ -83,9 +83,9 @@ namespace ProxyWrapper
         /// Listens on the port on every local address and returns once the reporting application
         /// has connected.
         /// </summary>
-        private unsafe bool OpenConnection(VirtualBoardCommController* controller, Int16 portNumber)
+        private unsafe bool OpenConnection(VirtualBoardCommController* controller, UInt16 portNumber)
         {
-            controller->m_PortNumber = (UInt16)portNumber;
+            controller->m_PortNumber = portNumber;
             m_Listener = new TcpListener(IPAddress.Any, controller->m_PortNumber);
             m_Listener.Start();
             m_Client = m_Listener.AcceptTcpClient();

@@ -16,33 +16,20 @@ namespace ProxyWrapper
 
         /// <summary>
         /// Returns 1 only when the native open succeeds. It returns 0 for a null controller, a
-        /// failed open or a caught exception. The cast to Int16 wraps ports above 32767, so 40000
-        /// is passed as -25536.
+        /// failed open or a caught exception.
         /// </summary>
         public unsafe Int16 CreateTCPConnection(UInt16 portNumber, int manikinType)
         {
-            Int16 bSuccess;
-            int port;
-            string exceptionMessage = null;
-            Exception exceptionThrown = null;
-
-            bSuccess = 0;
-            Int16 returnValue = -1;
+            Int16 bSuccess = 0;
             try
             {
-                switch (manikinType)
-                {
-                    default:
-                        port = 16;
-                        break;
-                }
                 if (m_pVirtualBoardCommController != null)
                 {
                     // OpenConnection is reached only while the controller has no link yet. A
                     // controller that is already connected keeps its link and the result stays 0.
                     if (!IsConnected(m_pVirtualBoardCommController))
                     {
-                        bSuccess = (Int16)(OpenConnection(m_pVirtualBoardCommController, (Int16)portNumber) == true ? 1 : 0);
+                        bSuccess = (Int16)(OpenConnection(m_pVirtualBoardCommController, portNumber) ? 1 : 0);
                     }
                     else
                     {
@@ -56,13 +43,10 @@ namespace ProxyWrapper
             }
             catch (Exception ex)
             {
-                exceptionThrown = ex;
-                exceptionMessage = exceptionThrown.Message;
-                System.Console.WriteLine(exceptionMessage);
+                System.Console.WriteLine(ex.Message);
             }
 
-            returnValue = bSuccess;
-            return returnValue;
+            return bSuccess;
         }
 
         public unsafe void SendBatteryLevel(UInt32 batteryLevel)
@@ -75,9 +59,6 @@ namespace ProxyWrapper
         /// </summary>
         public unsafe void SendGLIndependentBinStats()
         {
-            string exceptionMessage = null;
-            Exception exceptionThrown = null;
-
             try
             {
 
@@ -85,9 +66,7 @@ namespace ProxyWrapper
             }
             catch (Exception ex)
             {
-                exceptionThrown = ex;
-                exceptionMessage = exceptionThrown.Message;
-                System.Console.WriteLine(exceptionMessage);
+                System.Console.WriteLine(ex.Message);
             }
         }
 
@@ -97,9 +76,6 @@ namespace ProxyWrapper
         /// </summary>
         public unsafe void SendCompressionVentilationSamples(int compDepth, int ventVol)
         {
-            string exceptionMessage = null;
-            Exception exceptionThrown = null;
-
             try
             {
 
@@ -107,9 +83,7 @@ namespace ProxyWrapper
             }
             catch (Exception ex)
             {
-                exceptionThrown = ex;
-                exceptionMessage = exceptionThrown.Message;
-                System.Console.WriteLine(exceptionMessage);
+                System.Console.WriteLine(ex.Message);
             }
         }
 
@@ -118,9 +92,6 @@ namespace ProxyWrapper
             // Concurrent close calls run one at a time.
             lock (m_lock)
             {
-                string exceptionMessage = null;
-                Exception exceptionThrown = null;
-
                 try
                 {
 
@@ -131,9 +102,7 @@ namespace ProxyWrapper
                 }
                 catch (Exception ex)
                 {
-                    exceptionThrown = ex;
-                    exceptionMessage = exceptionThrown.Message;
-                    System.Console.WriteLine(exceptionMessage);
+                    System.Console.WriteLine(ex.Message);
 
                 }
             }
