@@ -24,12 +24,8 @@ namespace BLEProxyServer
             try
             {
                 
-                // Works on a local copy of the cached characteristic list, so a null result is
-                // caught before any access; the loop below still reads the field itself.
-                GattCharacteristicsResult _tmp_GuideLineVentilationResults = m_GattQCPRGuidelineCharResult;
-
-                if (_tmp_GuideLineVentilationResults != null &&
-                _tmp_GuideLineVentilationResults.Characteristics.Count() > 0)
+                if (m_GattQCPRGuidelineCharResult != null &&
+                m_GattQCPRGuidelineCharResult.Characteristics.Count() > 0)
                 {
                     // The result stays null when no characteristics were discovered, so callers
                     // must handle a null return as well as zeroed fields.
@@ -38,7 +34,7 @@ namespace BLEProxyServer
                     foreach (GattCharacteristic guideLineVentilationChars in m_GattQCPRGuidelineCharResult.Characteristics)
                     {
                         //Ventilation detection threshould.
-                        if (guideLineVentilationChars.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesVentDetect.ToString()))
+                        if (guideLineVentilationChars.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesVentDetect))
                         {
                             // Each matched characteristic is kept in a field so later code can
                             // reach it without searching the list again.
@@ -59,7 +55,7 @@ namespace BLEProxyServer
                                 }
                             }
                         }
-                        else if (guideLineVentilationChars.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesVentVolume.ToString()))
+                        else if (guideLineVentilationChars.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesVentVolume))
                         {
                             m_GuideLineVentVolumeCharacteristic = guideLineVentilationChars;
                             charValue = await guideLineVentilationChars.ReadValueAsync(BluetoothCacheMode.Uncached);
@@ -80,7 +76,7 @@ namespace BLEProxyServer
                                 }
                             }
                         }
-                        else if (guideLineVentilationChars.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesVentRate.ToString()))
+                        else if (guideLineVentilationChars.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesVentRate))
                         {
                             m_GuideLineVentRateCharacteristic = guideLineVentilationChars;
                             charValue = await guideLineVentilationChars.ReadValueAsync(BluetoothCacheMode.Uncached);
@@ -97,7 +93,7 @@ namespace BLEProxyServer
                                 }
                             }
                         }
-                        else if (guideLineVentilationChars.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesVentCount.ToString()))
+                        else if (guideLineVentilationChars.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesVentCount))
                         {
                             m_GuideLineVentCountCharacteristic = guideLineVentilationChars;
                             charValue = await guideLineVentilationChars.ReadValueAsync(BluetoothCacheMode.Uncached);
@@ -116,7 +112,7 @@ namespace BLEProxyServer
                                 }
                             }
                         }
-                        else if (guideLineVentilationChars.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesVentInactiveTime.ToString()))
+                        else if (guideLineVentilationChars.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesVentInactiveTime))
                         {
                             m_GuideLineVentInactivityCharacteristic = guideLineVentilationChars;
                             charValue = await guideLineVentilationChars.ReadValueAsync(BluetoothCacheMode.Uncached);
@@ -181,21 +177,21 @@ namespace BLEProxyServer
                 // field.
                 if (m_GattStandardDeviceCharResult != null && m_GattStandardDeviceCharResult.Characteristics.Count() > 0)
                 {
-                    foreach (GattCharacteristic _tmp_StandardDeviceCharacteristics in m_GattStandardDeviceCharResult.Characteristics)
+                    foreach (GattCharacteristic standardDeviceCharacteristic in m_GattStandardDeviceCharResult.Characteristics)
                     {
-                        if (_tmp_StandardDeviceCharacteristics.Uuid.ToString().Equals(BLEServiceConstants.BLEStandardServiceCharacteristics.StandardDeviceSoftwareRevision.ToString()))
+                        if (standardDeviceCharacteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEStandardServiceCharacteristics.StandardDeviceSoftwareRevision))
                         {
-                            charValue = await _tmp_StandardDeviceCharacteristics.ReadValueAsync(BluetoothCacheMode.Uncached);
+                            charValue = await standardDeviceCharacteristic.ReadValueAsync(BluetoothCacheMode.Uncached);
 
                             if (charValue != null)
                             {
                                 byte[] bleDataBytes = Utility.GetBytesfromBuffer(charValue.Value);
                                 if (bleDataBytes != null && bleDataBytes.Length > 0)
                                 {
-                                    string _tmpSoftware = Encoding.UTF8.GetString(bleDataBytes);
-                                    if (!string.IsNullOrEmpty(_tmpSoftware))
+                                    string softwareRevision = Encoding.UTF8.GetString(bleDataBytes);
+                                    if (!string.IsNullOrEmpty(softwareRevision))
                                     {
-                                        uint[] softwareVersionComponenets = Utility.SplitVersionNumberStringOnDot(_tmpSoftware);
+                                        uint[] softwareVersionComponenets = Utility.SplitVersionNumberStringOnDot(softwareRevision);
                                         if (softwareVersionComponenets != null && softwareVersionComponenets.Length > 0)
                                         {
                                             standardInfoDetails.m_SoftwareMajor = softwareVersionComponenets.ElementAtOrDefault(0);
