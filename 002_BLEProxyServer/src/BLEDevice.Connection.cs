@@ -49,8 +49,7 @@ namespace BLEProxyServer
                         // The order is fixed: characteristics must be read before authenticating,
                         // authentication must succeed before guideline values are sent, and
                         // notifications are registered only after all three steps succeed.
-                        bool bSendInfo = await this.ReadServiceCharacteristics();
-                        isConnected = bSendInfo;
+                        isConnected = await this.ReadServiceCharacteristics();
 
                         if (isConnected)
                         {
@@ -113,7 +112,7 @@ namespace BLEProxyServer
                     Guid gatt_guid = eachCharacteristics.Uuid;
                     // UUIDs are compared by their string form; a characteristic matching neither
                     // UUID is skipped.
-                    if (gatt_guid.ToString().Equals(BLEServiceConstants.BLECompressionServiceCharacteristics.ZalrevelCompressionCompleteEvent.ToString()))
+                    if (gatt_guid.ToString().Equals(BLEServiceConstants.BLECompressionServiceCharacteristics.ZalrevelCompressionCompleteEvent))
                     {
                         GattCommunicationStatus gatt_compCmpEvtStatus = await eachCharacteristics.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
                         // The handler is attached only after the descriptor write succeeds, so the
@@ -125,7 +124,7 @@ namespace BLEProxyServer
                             this.m_IsCompCompleteEventRegistered = true;
                         }
                     }
-                    else if (gatt_guid.ToString().Equals(BLEServiceConstants.BLECompressionServiceCharacteristics.ZalrevelCompressionWave.ToString()))
+                    else if (gatt_guid.ToString().Equals(BLEServiceConstants.BLECompressionServiceCharacteristics.ZalrevelCompressionWave))
                     {
                         GattCommunicationStatus gatt_compWvStatus = await eachCharacteristics.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
                         if (gatt_compWvStatus == GattCommunicationStatus.Success)
@@ -155,14 +154,14 @@ namespace BLEProxyServer
             {
                 // Defaults to the 5 ml characteristic; m_ventVolMultiplier keeps whatever value it
                 // already holds unless the 1 ml characteristic is found.
-                string volumeselector = BLEServiceConstants.BLEVentilationServiceCharacteristics.ZalrevelVentilationWave_5ml.ToString();
+                string volumeselector = BLEServiceConstants.BLEVentilationServiceCharacteristics.ZalrevelVentilationWave_5ml;
                 // The first pass only decides which characteristic to use, so the 1 ml one takes
                 // priority no matter where it appears in the list.
                 foreach (GattCharacteristic eachCharacteristics in this.m_GattVentilationCharResult.Characteristics)
                 {
-                    if (eachCharacteristics.Uuid.ToString().Equals(BLEServiceConstants.BLEVentilationServiceCharacteristics.ZalrevelVentilationWave_1ml.ToString()))
+                    if (eachCharacteristics.Uuid.ToString().Equals(BLEServiceConstants.BLEVentilationServiceCharacteristics.ZalrevelVentilationWave_1ml))
                     {
-                        volumeselector = BLEServiceConstants.BLEVentilationServiceCharacteristics.ZalrevelVentilationWave_1ml.ToString();
+                        volumeselector = BLEServiceConstants.BLEVentilationServiceCharacteristics.ZalrevelVentilationWave_1ml;
                         // A multiplier of 1 matches the 1 ml resolution.
                         m_ventVolMultiplier = 1;
                     }

@@ -43,7 +43,7 @@ namespace BLEProxyServer
                     {
                         // Matching is done on the string form of the UUID. A characteristic whose
                         // UUID matches none of the branches is skipped silently.
-                        if(characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompDetect.ToString()))
+                        if(characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompDetect))
                         {
                             // The characteristic is kept before the read so that later code can
                             // use it even when this read fails or returns too few bytes.
@@ -65,7 +65,7 @@ namespace BLEProxyServer
                                 }
                             }
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompDepth.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompDepth))
                         {
                             m_GuideLineCompDepthCharacteristic = characteristic;                            
                             result = await characteristic.ReadValueAsync(BluetoothCacheMode.Uncached);
@@ -83,7 +83,7 @@ namespace BLEProxyServer
                                 }                                
                             }
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompRelease.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompRelease))
                         {
                             m_GuideLineCompReleaseCharacteristic = characteristic;                            
                             result = await characteristic.ReadValueAsync(BluetoothCacheMode.Uncached);
@@ -101,7 +101,7 @@ namespace BLEProxyServer
                                 }
                             }
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompRate.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompRate))
                         {
                             m_GuideLineCompRateCharacteristic = characteristic;                            
                             result = await characteristic.ReadValueAsync(BluetoothCacheMode.Uncached);
@@ -115,7 +115,7 @@ namespace BLEProxyServer
                                 }
                             }
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompInactive.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompInactive))
                         {
                             m_GuideLineCompmInactivityCharacteristic = characteristic;                            
                             result = await characteristic.ReadValueAsync(BluetoothCacheMode.Uncached);
@@ -138,7 +138,7 @@ namespace BLEProxyServer
                                 }
                             }
                         }     
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompCount.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesCompCount))
                         {
                             m_GuideLineCompCountCharacteristic = characteristic;                            
                             result = await characteristic.ReadValueAsync(BluetoothCacheMode.Uncached);
@@ -158,7 +158,7 @@ namespace BLEProxyServer
                             }
                             
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesHandPos.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesHandPos))
                         {
                             m_GuideLineCompHandPosCharacteristic = characteristic;                            
                             result = await characteristic.ReadValueAsync(BluetoothCacheMode.Uncached);

@@ -53,21 +53,21 @@ namespace BLEProxyServer
                 {
                     foreach (GattCharacteristic qcprGuidelineChar in m_GattQCPRGuidelineCharResult.Characteristics)
                     {
-                        if (qcprGuidelineChar.Uuid.ToString().Equals(BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesEnum.ToString()))
+                        if (qcprGuidelineChar.Uuid.ToString().Equals(BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesEnum))
                         {
                             EnumGattChar = qcprGuidelineChar;
                         }
-                        if (qcprGuidelineChar.Uuid.ToString().Equals(BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesDescription.ToString()))
+                        if (qcprGuidelineChar.Uuid.ToString().Equals(BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesDescription))
                         {
                             m_GuideLineDescriptionCharacteristic = qcprGuidelineChar;
 
                         }
-                        if (qcprGuidelineChar.Uuid.ToString().Equals(BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesActivation.ToString()))
+                        if (qcprGuidelineChar.Uuid.ToString().Equals(BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesActivation))
                         {
                             m_GuideLineActivationCharacteristic = qcprGuidelineChar;
 
                         }
-                        if (qcprGuidelineChar.Uuid.ToString().Equals(BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesStatus.ToString()))
+                        if (qcprGuidelineChar.Uuid.ToString().Equals(BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesStatus))
                         {
                             m_GuidelineStatusCharacteristic = qcprGuidelineChar;
                             // Notifications are enabled before the handler is attached, and the
@@ -84,7 +84,7 @@ namespace BLEProxyServer
                             continue;
 
                         }
-                        if (qcprGuidelineChar.Uuid.ToString().Equals(BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesAvailable.ToString()))
+                        if (qcprGuidelineChar.Uuid.ToString().Equals(BLEQCPRGuidelineServiceCharacteristics.ZalrevelQCPRGuidelinesAvailable))
                         {
                             GattReadResult availableGuidelineReadResult = await qcprGuidelineChar.ReadValueAsync(BluetoothCacheMode.Uncached);
                             if (availableGuidelineReadResult != null)
@@ -108,7 +108,7 @@ namespace BLEProxyServer
                     {
                         DataWriter writer = new DataWriter();
                         // The request is the single byte 1.
-                        writer.WriteByte((Byte)1);
+                        writer.WriteByte(1);
                         await EnumGattChar.WriteValueAsync(writer.DetachBuffer());
                     }
 

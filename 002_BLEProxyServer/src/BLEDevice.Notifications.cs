@@ -137,10 +137,9 @@ namespace BLEProxyServer
         /// </summary>
         private void SavePreviousGuidelineCompressionData(QCPRGuideLineCompression guidelineCompObj, Utility.GuidelineCompDataType compType)
         {
-            int enumCompType = (int)compType; ;
             if (null != guidelineCompObj)
             {
-                switch ((Utility.GuidelineCompDataType)enumCompType)
+                switch (compType)
                 {
                     case Utility.GuidelineCompDataType.COMP_DEPTH:
                         {
@@ -196,10 +195,9 @@ namespace BLEProxyServer
         /// </summary>
         private void SavePreviousGuidelineVentilationData(QCPRGuideLineVentilation guidelineVentObj, Utility.GuidelineVentDataType ventType)
         {
-            int enumVentType = (int)ventType;
             if (null != guidelineVentObj)
             {
-                switch ((Utility.GuidelineVentDataType)enumVentType)
+                switch (ventType)
                 {
                     case Utility.GuidelineVentDataType.VENT_VOLUME:
                         {

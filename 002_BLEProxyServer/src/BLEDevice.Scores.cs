@@ -42,7 +42,7 @@ namespace BLEProxyServer
                     // matter.
                     foreach (var characteristic in m_GattQCPRSessionCharResult.Characteristics)
                     {
-                        if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPREpisodeDuration.ToString()))
+                        if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPREpisodeDuration))
                         {
                             // BT_Code: Read the actual value from the device by using Uncached.
 
@@ -63,7 +63,7 @@ namespace BLEProxyServer
 
                             }
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRScoring.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRScoring))
                         {
                             // BT_Code: Read the actual value from the device by using Uncached.
 
@@ -144,7 +144,7 @@ namespace BLEProxyServer
                             }
 
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRGeneralCompressionStatistics.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRGeneralCompressionStatistics))
                         {
                             // BT_Code: Read the actual value from the device by using Uncached.
 
@@ -170,7 +170,7 @@ namespace BLEProxyServer
                             qcprSessionStructure.m_QcprSession_Gen_Comp_Stat_Num_Compressions_Inactivity_Periods = BitConverter.ToUInt16(buff, 10);
                             qcprSessionStructure.m_QcprSession_Gen_Comp_Stat_Hands_On_Time = BitConverter.ToUInt16(buff, 14);
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRGeneralHandPosStatistics.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRGeneralHandPosStatistics))
                         {
                             // BT_Code: Read the actual value from the device by using Uncached.
 
@@ -188,7 +188,7 @@ namespace BLEProxyServer
                                 qcprSessionStructure.m_QcprSession_Hand_Pos_Percent_Comp_With_Correct_HandPos = buff.ElementAtOrDefault(0);
                             }
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRCompressionDepthStatistics.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRCompressionDepthStatistics))
                         {
                             // BT_Code: Read the actual value from the device by using Uncached.
 
@@ -216,7 +216,7 @@ namespace BLEProxyServer
                             qcprSessionStructure.m_QcprSession_Comp_Depth_Stat_Percent_Adequate = buff.ElementAtOrDefault(5);
                             qcprSessionStructure.m_QcprSession_Comp_Depth_Stat_Percent_Complete_Release = buff.ElementAtOrDefault(8);
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRCompressionRateStatistics.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRCompressionRateStatistics))
                         {
                             // BT_Code: Read the actual value from the device by using Uncached.
 
@@ -241,7 +241,7 @@ namespace BLEProxyServer
                             qcprSessionStructure.m_QcprSession_Comp_Rate_Stat_Percent_Adequate = buff.ElementAtOrDefault(5); ;
                             qcprSessionStructure.m_QcprSession_Comp_Rate_Stat_Percent_Too_Slow = buff.ElementAtOrDefault(6);
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRGeneralVentilationStatistics.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRGeneralVentilationStatistics))
                         {
                             // BT_Code: Read the actual value from the device by using Uncached.
 
@@ -263,7 +263,7 @@ namespace BLEProxyServer
                             qcprSessionStructure.m_QcprSession_Gen_Vent_Stat_Total_Num_Ventilations = BitConverter.ToUInt16(buff, 0);
                             qcprSessionStructure.m_QcprSession_Gen_Vent_Stat_Total_Num_Ventilations_Cycles = BitConverter.ToUInt16(buff, 2); ;
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRVentilationVolumeStatistics.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRVentilationVolumeStatistics))
                         {
                             // BT_Code: Read the actual value from the device by using Uncached.
 
@@ -288,7 +288,7 @@ namespace BLEProxyServer
                             qcprSessionStructure.m_QcprSession_Vent_Vol_Stat_Percent_Adequate_Volume = buff.ElementAtOrDefault(6); ;
                             qcprSessionStructure.m_QcprSession_Vent_Vol_Stat_Percent_Ventilations_Too_Low_Volume = buff.ElementAtOrDefault(7); ;
                         }
-                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRVentilationRateStatistics.ToString()))
+                        else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRVentilationRateStatistics))
                         {
                             // BT_Code: Read the actual value from the device by using Uncached.
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Storage.Streams;
-using ProxyWrapper;
 
 namespace BLEProxyServer
 {
@@ -97,12 +96,12 @@ namespace BLEProxyServer
                     {
                         // No break, so the whole list is scanned and both characteristics can be
                         // found in one pass; if a UUID repeats, the last match wins.
-                        if (gattChar.Uuid.ToString().Equals(BLEServiceConstants.BLEAuthServiceCharacteristics.ZalrevelAuthenticationStatus.ToString()))
+                        if (gattChar.Uuid.ToString().Equals(BLEServiceConstants.BLEAuthServiceCharacteristics.ZalrevelAuthenticationStatus))
                         {
                             authStatCh = gattChar;
                             authStatusPresent = true;
                         }
-                        if (gattChar.Uuid.ToString().Equals(BLEServiceConstants.BLEAuthServiceCharacteristics.ZalrevelAuthenticationAttr.ToString()))
+                        if (gattChar.Uuid.ToString().Equals(BLEServiceConstants.BLEAuthServiceCharacteristics.ZalrevelAuthenticationAttr))
                         {
                             authAttCh = gattChar;
                             authAttStatus = true;
@@ -158,7 +157,7 @@ namespace BLEProxyServer
                     {
                         foreach (GattCharacteristic gattChar in m_GattQCPRSessionCharResult.Characteristics)
                         {
-                            if (gattChar.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRCPRProtocol.ToString()))
+                            if (gattChar.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRCPRProtocol))
                             {
                                 qcprprotocolCh = gattChar;
                                 break;
@@ -201,10 +200,9 @@ namespace BLEProxyServer
             {
                 if (m_GattQCPRSessionCharResult != null && m_GattQCPRSessionCharResult.Characteristics.Count() > 0)
                 {
-                    QCPRSessionStructure obj = new QCPRSessionStructure();
                     foreach (GattCharacteristic gattChar in m_GattQCPRSessionCharResult.Characteristics)
                     {
-                        if (gattChar.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRSessionControlAttr.ToString()))
+                        if (gattChar.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRSessionControlAttr))
                         {
                             // Uncached forces a read from the device, so the result shows the
                             // current session state and not a value held by the stack.
@@ -245,8 +243,6 @@ namespace BLEProxyServer
                 {
                     foreach (GattCharacteristic gattChar in m_GattQCPRSessionCharResult.Characteristics)
                     {
-                        // This compares with the constant itself, while the read side compares
-                        // with its ToString(); both must format the UUID the same way to match.
                         if (gattChar.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRSessionControlAttr))
                         {
                             DataWriter writer = new DataWriter();

@@ -23,9 +23,8 @@ namespace BLEProxyServer
                   
                 }
              }
-             catch(Exception e)
+             catch(Exception)
              {
-                 string Msg = e.Message.ToString();
              }
             return bytes;
         }
