@@ -11,7 +11,7 @@ using Windows.Storage.Streams;
 namespace BLEProxyServer {
     partial class BLEDevice : IDisposable {
 
-        #region Thread - Periodic Send
+        #region Write_Changed_Guidelines
 
         /// <summary>
         /// Pushes trainer guideline changes to the manikin in three groups: compression,
@@ -21,9 +21,9 @@ namespace BLEProxyServer {
         /// last slice that was written successfully. Returns true when at least one write
         /// succeeded, unless a later exception cleared the flag.
         /// </summary>
-        public async Task<bool> PeriodicWrite() {
-            bool pollingQueryWrite = false;
-            bool pollingWriteSuccess = false;
+        public async Task<bool> WriteChangedGuidelines() {
+            bool guidelinesWritten = false;
+            bool anyWriteSucceeded = false;
 
             if (this.m_ChangedGuidelineCompression != null && !this.m_Comparer.GuidelineCompressionCompare(this.m_ChangedGuidelineCompression, this.m_PrevChangedGuidelineCompression)
                     && !this.m_Comparer.GuidelineCompressionCompare(this.m_ChangedGuidelineCompression, this.m_GuidelineCompressionReadFromManikin))
@@ -49,8 +49,8 @@ namespace BLEProxyServer {
                             // change.
                             if (result == GattCommunicationStatus.Success)
                             {
-                                pollingQueryWrite = true;
-                                pollingWriteSuccess = true;
+                                guidelinesWritten = true;
+                                anyWriteSucceeded = true;
                                 // Records only the depth slice, so an unchanged depth is skipped
                                 // on the next change while other slices are still compared.
                                 this.SavePreviousGuidelineCompressionData(this.m_ChangedGuidelineCompression, Utility.GuidelineCompDataType.COMP_DEPTH);
@@ -74,8 +74,8 @@ namespace BLEProxyServer {
                         {
                             if (result == GattCommunicationStatus.Success)
                             {
-                                pollingQueryWrite = true;
-                                pollingWriteSuccess = true;
+                                guidelinesWritten = true;
+                                anyWriteSucceeded = true;
                                 this.SavePreviousGuidelineCompressionData(this.m_ChangedGuidelineCompression, Utility.GuidelineCompDataType.COMP_RELEASE);
                             }
                             else
@@ -98,8 +98,8 @@ namespace BLEProxyServer {
                         {
                             if (result == GattCommunicationStatus.Success)
                             {
-                                pollingQueryWrite = true;
-                                pollingWriteSuccess = true;
+                                guidelinesWritten = true;
+                                anyWriteSucceeded = true;
                                 this.SavePreviousGuidelineCompressionData(this.m_ChangedGuidelineCompression, Utility.GuidelineCompDataType.COMP_RATE);
                             }
                             else
@@ -129,8 +129,8 @@ namespace BLEProxyServer {
                         {
                             if (result == GattCommunicationStatus.Success)
                             {
-                                pollingQueryWrite = true;
-                                pollingWriteSuccess = true;
+                                guidelinesWritten = true;
+                                anyWriteSucceeded = true;
                                 this.SavePreviousGuidelineCompressionData(this.m_ChangedGuidelineCompression, Utility.GuidelineCompDataType.COMP_INACTIVITY);
                             }
                             else
@@ -155,8 +155,8 @@ namespace BLEProxyServer {
                         {
                             if (result == GattCommunicationStatus.Success)
                             {
-                                pollingQueryWrite = true;
-                                pollingWriteSuccess = true;
+                                guidelinesWritten = true;
+                                anyWriteSucceeded = true;
                                 this.SavePreviousGuidelineCompressionData(this.m_ChangedGuidelineCompression, Utility.GuidelineCompDataType.COMP_COUNT);
                             }
                             else
@@ -178,8 +178,8 @@ namespace BLEProxyServer {
                         {
                             if (result == GattCommunicationStatus.Success)
                             {
-                                pollingQueryWrite = true;
-                                pollingWriteSuccess = true;
+                                guidelinesWritten = true;
+                                anyWriteSucceeded = true;
                                 this.SavePreviousGuidelineCompressionData(this.m_ChangedGuidelineCompression, Utility.GuidelineCompDataType.COMP_HANDPOS);
                             }
                             else
@@ -191,11 +191,11 @@ namespace BLEProxyServer {
                 }
                 catch (Exception Ex)
                 {
-                    // This clears only the return flag. pollingWriteSuccess keeps any earlier
+                    // This clears only the return flag. anyWriteSucceeded keeps any earlier
                     // success, so activation can still run and set the return value to true again.
                     // An exception also skips the remaining compression characteristics in this
                     // group.
-                    pollingQueryWrite = false;
+                    guidelinesWritten = false;
                     log.Error(String.Format("Exception Occured while writing Guideline Compression Values, Exception details {0} ", Ex.Message.ToString()));
                 }
 
@@ -223,8 +223,8 @@ namespace BLEProxyServer {
                         {
                             if (result == GattCommunicationStatus.Success)
                             {
-                                pollingQueryWrite = true;
-                                pollingWriteSuccess = true;
+                                guidelinesWritten = true;
+                                anyWriteSucceeded = true;
                                 this.SavePreviousGuidelineVentilationData(this.m_ChangedGuidelineVentilation, Utility.GuidelineVentDataType.VENT_VOLUME);
                             }
                             else
@@ -247,8 +247,8 @@ namespace BLEProxyServer {
                         {
                             if (result == GattCommunicationStatus.Success)
                             {
-                                pollingQueryWrite = true;
-                                pollingWriteSuccess = true;
+                                guidelinesWritten = true;
+                                anyWriteSucceeded = true;
                                 this.SavePreviousGuidelineVentilationData(this.m_ChangedGuidelineVentilation, Utility.GuidelineVentDataType.VENT_RATE);
                             }
                             else
@@ -273,8 +273,8 @@ namespace BLEProxyServer {
                         {
                             if (result == GattCommunicationStatus.Success)
                             {
-                                pollingQueryWrite = true;
-                                pollingWriteSuccess = true;
+                                guidelinesWritten = true;
+                                anyWriteSucceeded = true;
                                 this.SavePreviousGuidelineVentilationData(this.m_ChangedGuidelineVentilation, Utility.GuidelineVentDataType.VENT_COUNT);
                             }
                             else
@@ -288,7 +288,7 @@ namespace BLEProxyServer {
                 {
                     // The remaining ventilation writes are skipped. Any success earlier in this
                     // call still allows activation.
-                    pollingQueryWrite = false;
+                    guidelinesWritten = false;
                     log.Error(String.Format("Exception Occured while writing Guideline Ventilation Values, Exception details {0} ", Ex.Message.ToString()));
                 }
                 this.m_PrevChangedGuidelineVentilation = this.m_ChangedGuidelineVentilation;
@@ -307,16 +307,16 @@ namespace BLEProxyServer {
                         // and modified year as UInt16. A year of 2020 goes out as E4 07.
                         DataWriter GuidelineDescData = new DataWriter();
                         GuidelineDescData.ByteOrder = ByteOrder.LittleEndian;
-                        byte gudeLineNumber = 0;
+                        byte guidelineNumber = 0;
                         // A description that is not user-defined is never written, and neither the
                         // return value nor the activation flag changes for it.
                         if (this.m_ChangedGuidelineDescription.m_IsQcprGuidelineDescription_UserDefined)
                         {
-                            gudeLineNumber = this.m_AvailableGuideline; // available Guideline number starts from 0, so to make it 1 have to increment it
+                            guidelineNumber = this.m_AvailableGuideline; // available Guideline number starts from 0, so to make it 1 have to increment it
                             // Byte arithmetic is unchecked by default, so an available number of
                             // 255 wraps to 0 here.
-                            gudeLineNumber++;
-                            GuidelineDescData.WriteByte(gudeLineNumber);
+                            guidelineNumber++;
+                            GuidelineDescData.WriteByte(guidelineNumber);
                             GuidelineDescData.WriteBoolean(this.m_ChangedGuidelineDescription.m_IsQcprGuidelineDescription_UserDefined);
                             GuidelineDescData.WriteUInt16(this.m_ChangedGuidelineDescription.m_QcprGuidelineDescription_Year);
                             GuidelineDescData.WriteByte(this.m_ChangedGuidelineDescription.m_QcprGuidelineDescription_Organization);
@@ -330,8 +330,8 @@ namespace BLEProxyServer {
                             {
                                 if (result == GattCommunicationStatus.Success)
                                 {
-                                    pollingQueryWrite = true;
-                                    pollingWriteSuccess = true;
+                                    guidelinesWritten = true;
+                                    anyWriteSucceeded = true;
                                 }
                                 else
                                 {
@@ -346,7 +346,7 @@ namespace BLEProxyServer {
                     log.Error(String.Format("Exception Occured while writing Guideline Description Values, Exception details {0} ", Ex.Message.ToString()));
                     // Any success earlier in this call still allows activation below, even though
                     // the description write failed.
-                    pollingQueryWrite = false;
+                    guidelinesWritten = false;
                 }
                 // Recorded even when the description was not user-defined or the characteristic is
                 // missing, so the same description is not evaluated again next cycle.
@@ -356,7 +356,7 @@ namespace BLEProxyServer {
             // It reads the user-defined flag from the current changed description even when the
             // description group itself was skipped; with no changed description nothing is
             // activated.
-            if ((this.m_GuideLineActivationCharacteristic != null) && (pollingWriteSuccess == true))
+            if ((this.m_GuideLineActivationCharacteristic != null) && (anyWriteSucceeded == true))
             {
                 // Write the change in GuideLineActivation value
                 DataWriter GuidelineDescData = new DataWriter();
@@ -366,18 +366,18 @@ namespace BLEProxyServer {
                 try
                 {
                     {
-                        var gudeLineNumber = this.m_AvailableGuideline;
+                        var guidelineNumber = this.m_AvailableGuideline;
                         if (this.m_ChangedGuidelineDescription != null && this.m_ChangedGuidelineDescription.m_IsQcprGuidelineDescription_UserDefined)
                         {
                             // Sends the same 1-based number written in the description. With
                             // m_AvailableGuideline = 2, the byte sent is 3.
-                            gudeLineNumber++; // available Guideline number starts from 0, so to make it 1 have to increment it
-                            GuidelineDescData.WriteByte(gudeLineNumber);
+                            guidelineNumber++; // available Guideline number starts from 0, so to make it 1 have to increment it
+                            GuidelineDescData.WriteByte(guidelineNumber);
                             result = await this.m_GuideLineActivationCharacteristic.WriteValueAsync(GuidelineDescData.DetachBuffer());
                             {
                                 if (result == GattCommunicationStatus.Success)
                                 {
-                                    pollingQueryWrite = true;
+                                    guidelinesWritten = true;
                                 }
                                 else
                                 {
@@ -391,10 +391,10 @@ namespace BLEProxyServer {
                 catch (Exception Ex)
                 {
                     log.Error(String.Format("Exception Occured while writing Guideline Activation Value, Exception details {0} ", Ex.Message.ToString()));
-                    pollingQueryWrite = false;
+                    guidelinesWritten = false;
                 }
             }
-            return pollingQueryWrite;
+            return guidelinesWritten;
         }
         #endregion
 

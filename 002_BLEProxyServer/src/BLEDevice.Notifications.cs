@@ -132,7 +132,7 @@ namespace BLEProxyServer
 
         /// <summary>
         /// Copies one guideline group from guidelineCompObj into its matching snapshot, which
-        /// PeriodicWrite compares against to detect changes. A null object or a type with no
+        /// WriteChangedGuidelines compares against to detect changes. A null object or a type with no
         /// case leaves every snapshot untouched.
         /// </summary>
         private void SavePreviousGuidelineCompressionData(QCPRGuideLineCompression guidelineCompObj, Utility.GuidelineCompDataType compType)

@@ -543,7 +543,7 @@ namespace BLEProxyServer
                                     // settings.
                                     if (m_ChangedGuidelinesRead == true)
                                     {
-                                        bool wGuidelines = await PeriodicWrite();
+                                        bool wGuidelines = await WriteChangedGuidelines();
                                         if (wGuidelines == true)
                                         {
                                             m_ChangedGuidelinesRead = false;
@@ -576,7 +576,7 @@ namespace BLEProxyServer
                                 WriteQCPRProtocolValues(m_protocolType);
                                 if (m_ChangedGuidelinesRead == true)
                                 {
-                                    bool wGuidelines = await PeriodicWrite();
+                                    bool wGuidelines = await WriteChangedGuidelines();
                                     if (wGuidelines == true)
                                     {
                                         m_ChangedGuidelinesRead = false;
@@ -595,7 +595,7 @@ namespace BLEProxyServer
                                 WriteQCPRProtocolValues(m_protocolType);
                                 if (m_ChangedGuidelinesRead == true)
                                 {
-                                    bool wGuidelines = await PeriodicWrite();
+                                    bool wGuidelines = await WriteChangedGuidelines();
                                     if (wGuidelines == true)
                                     {
                                         m_ChangedGuidelinesRead = false;
