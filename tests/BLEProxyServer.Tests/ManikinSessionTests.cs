@@ -9,7 +9,7 @@ using static BLEProxyServer.BLEServiceConstants;
 namespace BLEProxyServer.Tests
 {
     /// <summary>
-    /// Every job from StartDeviceCommunication down, with the stand-in manikin and a
+    /// A manikin session from StartDeviceCommunication down, with the stand-in manikin and a
     /// reporting-application client.
     /// </summary>
     public class ManikinSessionTests

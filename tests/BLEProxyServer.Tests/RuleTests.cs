@@ -7,7 +7,7 @@ using static BLEProxyServer.BLEServiceConstants;
 namespace BLEProxyServer.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on.
+    /// Guideline comparison, version and name parsing, and the session values a start writes.
     /// </summary>
     public class RuleTests
     {
