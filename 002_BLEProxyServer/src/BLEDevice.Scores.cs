@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
@@ -17,9 +16,6 @@ namespace BLEProxyServer
 
         public async Task<QCPRSessionStructure> ReadQCPRScores()
         {
-            
-            Stopwatch timeMeasure = new Stopwatch();
-            timeMeasure.Start();
 
             QCPRSessionStructure qcprSessionStructure = null;
 
@@ -238,7 +234,7 @@ namespace BLEProxyServer
 
                             qcprSessionStructure.m_QcprSession_Comp_Rate_Stat_Avg = buff.ElementAtOrDefault(0);
                             qcprSessionStructure.m_QcprSession_Comp_Rate_Stat_Standard_Deviation = BitConverter.ToSingle(buff, 1);
-                            qcprSessionStructure.m_QcprSession_Comp_Rate_Stat_Percent_Adequate = buff.ElementAtOrDefault(5); ;
+                            qcprSessionStructure.m_QcprSession_Comp_Rate_Stat_Percent_Adequate = buff.ElementAtOrDefault(5);
                             qcprSessionStructure.m_QcprSession_Comp_Rate_Stat_Percent_Too_Slow = buff.ElementAtOrDefault(6);
                         }
                         else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRGeneralVentilationStatistics))
@@ -261,7 +257,7 @@ namespace BLEProxyServer
                                 continue;
                             }
                             qcprSessionStructure.m_QcprSession_Gen_Vent_Stat_Total_Num_Ventilations = BitConverter.ToUInt16(buff, 0);
-                            qcprSessionStructure.m_QcprSession_Gen_Vent_Stat_Total_Num_Ventilations_Cycles = BitConverter.ToUInt16(buff, 2); ;
+                            qcprSessionStructure.m_QcprSession_Gen_Vent_Stat_Total_Num_Ventilations_Cycles = BitConverter.ToUInt16(buff, 2);
                         }
                         else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRVentilationVolumeStatistics))
                         {
@@ -284,9 +280,9 @@ namespace BLEProxyServer
                                 continue;
                             }
                             qcprSessionStructure.m_QcprSession_Vent_Vol_Stat_Avg_Volume = BitConverter.ToUInt16(buff, 0);
-                            qcprSessionStructure.m_QcprSession_Vent_Vol_Stat_Standard_Deviation_Volume = BitConverter.ToSingle(buff, 2); ;
-                            qcprSessionStructure.m_QcprSession_Vent_Vol_Stat_Percent_Adequate_Volume = buff.ElementAtOrDefault(6); ;
-                            qcprSessionStructure.m_QcprSession_Vent_Vol_Stat_Percent_Ventilations_Too_Low_Volume = buff.ElementAtOrDefault(7); ;
+                            qcprSessionStructure.m_QcprSession_Vent_Vol_Stat_Standard_Deviation_Volume = BitConverter.ToSingle(buff, 2);
+                            qcprSessionStructure.m_QcprSession_Vent_Vol_Stat_Percent_Adequate_Volume = buff.ElementAtOrDefault(6);
+                            qcprSessionStructure.m_QcprSession_Vent_Vol_Stat_Percent_Ventilations_Too_Low_Volume = buff.ElementAtOrDefault(7);
                         }
                         else if (characteristic.Uuid.ToString().Equals(BLEServiceConstants.BLEQCPRSessionServiceCharacteristics.ZalrevelQCPRVentilationRateStatistics))
                         {
@@ -324,7 +320,6 @@ namespace BLEProxyServer
                 }
             }
 
-            timeMeasure.Stop();
             return qcprSessionStructure;
         }
     }
