@@ -23,7 +23,7 @@ namespace BLEProxyServer
         /// </summary>
         private async Task<QCPRGuideLineCompression> ReadQCPRGuidelineCompressionCharacteristics()
         {
-            QCPRGuideLineCompression qpcr_guideline_compression = null;
+            QCPRGuideLineCompression qcprGuidelineCompression = null;
             try
             {
                 GattReadResult result = null;
@@ -38,7 +38,7 @@ namespace BLEProxyServer
                     // The result is created only once at least one characteristic is known to
                     // exist, so a non-null return means discovery succeeded, not that any value
                     // was read.
-                    qpcr_guideline_compression = new QCPRGuideLineCompression();
+                    qcprGuidelineCompression = new QCPRGuideLineCompression();
                     foreach (GattCharacteristic characteristic in m_GattQCPRGuidelineCharResult.Characteristics)
                     {
                         // Matching is done on the string form of the UUID. A characteristic whose
@@ -60,8 +60,8 @@ namespace BLEProxyServer
                                 // of setting them to zero.
                                 if(readBuffer != null && readBuffer.Length >= 2)
                                 {
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Min_Depth_For_Detection = readBuffer.ElementAtOrDefault(0);
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Min_Force_For_Detection = readBuffer.ElementAtOrDefault(1);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Min_Depth_For_Detection = readBuffer.ElementAtOrDefault(0);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Min_Force_For_Detection = readBuffer.ElementAtOrDefault(1);
                                 }
                             }
                         }
@@ -74,12 +74,12 @@ namespace BLEProxyServer
                                 readBuffer = Utility.GetBytesfromBuffer(result.Value);
                                 if(readBuffer != null && readBuffer.Length >= 3)
                                 {
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Depth_Lower_Limit = readBuffer.ElementAtOrDefault(0);
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Depth_Upper_Limit = readBuffer.ElementAtOrDefault(1);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Depth_Lower_Limit = readBuffer.ElementAtOrDefault(0);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Depth_Upper_Limit = readBuffer.ElementAtOrDefault(1);
                                     // Only offsets 0 to 2 are read, so 3 bytes are enough. Any
                                     // non-zero byte at offset 2 turns on the score penalty, not
                                     // only 1.
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Score_Penalty = Convert.ToBoolean(readBuffer.ElementAtOrDefault(2));
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Score_Penalty = Convert.ToBoolean(readBuffer.ElementAtOrDefault(2));
                                 }                                
                             }
                         }
@@ -92,12 +92,12 @@ namespace BLEProxyServer
                                 readBuffer = Utility.GetBytesfromBuffer(result.Value);
                                 if (readBuffer != null && readBuffer.Length >= 3)
                                 {
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Accepted_Release_Depth = readBuffer.ElementAtOrDefault(0);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Accepted_Release_Depth = readBuffer.ElementAtOrDefault(0);
                                     // The release force is two bytes at offsets 1 and 2, which is
                                     // why this read needs at least 3 bytes. BitConverter uses the
                                     // machine's byte order, which is little-endian on Windows, so
                                     // bytes 0x2C 0x01 give 300.
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Accepted_Release_Force = BitConverter.ToUInt16(readBuffer, 1);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Accepted_Release_Force = BitConverter.ToUInt16(readBuffer, 1);
                                 }
                             }
                         }
@@ -110,8 +110,8 @@ namespace BLEProxyServer
                                 readBuffer = Utility.GetBytesfromBuffer(result.Value);
                                 if (readBuffer != null && readBuffer.Length >= 2)
                                 {
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Rate_LowerLimit = readBuffer.ElementAtOrDefault(0);
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Rate_UpperLimit = readBuffer.ElementAtOrDefault(1);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Rate_LowerLimit = readBuffer.ElementAtOrDefault(0);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Rate_UpperLimit = readBuffer.ElementAtOrDefault(1);
                                 }
                             }
                         }
@@ -128,13 +128,13 @@ namespace BLEProxyServer
                                 // to high alert.
                                 if (readBuffer != null && readBuffer.Length >= 7)
                                 {
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Min_AcceptedFlowTimePercentage_Single_Rescuer = readBuffer.ElementAtOrDefault(0);
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Min_AcceptedFlowTimePercentage_Two_Rescuer = readBuffer.ElementAtOrDefault(1);
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Min_AcceptedFlowTimePercentage_Compression_Only = readBuffer.ElementAtOrDefault(2);
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_FB_Level_0_Timeout_Warning = readBuffer.ElementAtOrDefault(3);
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_FB_Level_1_Timeout_Minor_Alert = readBuffer.ElementAtOrDefault(4);
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_FB_Level_2_Timeout_Moderate_Alert = readBuffer.ElementAtOrDefault(5);
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_FB_Level_3_Timeout_High_Alert = readBuffer.ElementAtOrDefault(6);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Min_AcceptedFlowTimePercentage_Single_Rescuer = readBuffer.ElementAtOrDefault(0);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Min_AcceptedFlowTimePercentage_Two_Rescuer = readBuffer.ElementAtOrDefault(1);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Min_AcceptedFlowTimePercentage_Compression_Only = readBuffer.ElementAtOrDefault(2);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_FB_Level_0_Timeout_Warning = readBuffer.ElementAtOrDefault(3);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_FB_Level_1_Timeout_Minor_Alert = readBuffer.ElementAtOrDefault(4);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_FB_Level_2_Timeout_Moderate_Alert = readBuffer.ElementAtOrDefault(5);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_FB_Level_3_Timeout_High_Alert = readBuffer.ElementAtOrDefault(6);
                                 }
                             }
                         }     
@@ -147,13 +147,13 @@ namespace BLEProxyServer
                                 readBuffer = Utility.GetBytesfromBuffer(result.Value);
                                 if (readBuffer != null && readBuffer.Length >= 4)
                                 {
-                                    qpcr_guideline_compression.m_QcprGuidelineCompressionNumber_Per_Cycle_Single_Rescuer = readBuffer.ElementAtOrDefault(0);
-                                    qpcr_guideline_compression.m_QcprGuidelineCompressionNumber_Per_Cycle_Two_Rescuer = readBuffer.ElementAtOrDefault(1);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompressionNumber_Per_Cycle_Single_Rescuer = readBuffer.ElementAtOrDefault(0);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompressionNumber_Per_Cycle_Two_Rescuer = readBuffer.ElementAtOrDefault(1);
                                     // The compressions-only count is a 16-bit value at offsets 2
                                     // and 3 of the payload, while the two rescuer counts are
                                     // single bytes. The length check of 4 covers the last byte
                                     // this call reads.
-                                    qpcr_guideline_compression.m_QcprGuidelineCompressionNumber_Per_Cycle_Compressions_Only = BitConverter.ToUInt16(readBuffer, 2);
+                                    qcprGuidelineCompression.m_QcprGuidelineCompressionNumber_Per_Cycle_Compressions_Only = BitConverter.ToUInt16(readBuffer, 2);
                                 }
                             }
                             
@@ -168,7 +168,7 @@ namespace BLEProxyServer
                                 if (readBuffer != null && readBuffer.Length >= 1)
                                 {
                                     // Any non-zero first byte turns on scoring on hand position.
-                                    qpcr_guideline_compression.m_QcprGuidelineCompression_Score_On_HandPos = Convert.ToBoolean(readBuffer.ElementAtOrDefault(0));
+                                    qcprGuidelineCompression.m_QcprGuidelineCompression_Score_On_HandPos = Convert.ToBoolean(readBuffer.ElementAtOrDefault(0));
                                 }
                             }
                         }
@@ -179,7 +179,7 @@ namespace BLEProxyServer
             {
                 log.Error(string.Format("Exception Occured in ReadQCPRGuidelineCompressionCharacteristics, Exception Details {0} ", ex.Message.ToString()));
             }
-            return qpcr_guideline_compression;
+            return qcprGuidelineCompression;
         }
 
     }
