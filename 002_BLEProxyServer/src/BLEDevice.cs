@@ -635,7 +635,7 @@ namespace BLEProxyServer
                                         // Reads until the manikin reports SESSION_CONFIG, then
                                         // reads the scores. As in CMD_START, after more than
                                         // 1000 ms it stops waiting and moves on.
-                                        int retry = 0;
+                                        int sessionValueAfterStop = 0;
                                         int tickCount = Environment.TickCount;
                                         do
                                         {
@@ -643,8 +643,8 @@ namespace BLEProxyServer
                                             {
                                                 break;
                                             }
-                                            retry = await ReadSessionValue();
-                                        } while (retry != Utility.SESSION_CONFIG);
+                                            sessionValueAfterStop = await ReadSessionValue();
+                                        } while (sessionValueAfterStop != Utility.SESSION_CONFIG);
                                         m_QcprStats = await ReadQCPRScores();
                                         // Types 0, 3 and 5 match the cases in SendCPRStatistics:
                                         // independent stats, dependent stats and scores, in that
@@ -658,8 +658,8 @@ namespace BLEProxyServer
                                 {
                                     // An auto-start session has no results to collect, so it is
                                     // aborted instead of stopped.
-                                    bool config = await WriteSessionValue(Utility.SESSION_VALUE_ABORT);
-                                    if (config == true)
+                                    bool abortStatus = await WriteSessionValue(Utility.SESSION_VALUE_ABORT);
+                                    if (abortStatus == true)
                                     {
                                         break;
                                     }
